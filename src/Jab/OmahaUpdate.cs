@@ -1,6 +1,5 @@
 #pragma warning disable
 using Google.Hpe.Utils;
-using Google.Hpe.Utils.Timing;
 using Google.Play.Games.Logging;
 using Google.Play.Games.OmahaInteg;
 using Google.Play.Games.Service.OmahaUpdate;
