@@ -109,6 +109,8 @@ namespace OmahaUpdate.Tests
         public async Task Observe_FollowsRunningUpdateToItsExitCode()
         {
             var update = Run(OmahaCommandIntent.ForUpdate("1.1", InstallVariant.Thin).Start(CreateService(), default));
+            // Half a second out of step with the update's polls: Mono's registry loses a key that is open
+            // for reading in one thread when another thread closes the same key.
             await Task.Delay(1500);
 
             var observed = await Run(CreateService().ObserveExistingUpdateAsync(InstallVariant.Thin, default));

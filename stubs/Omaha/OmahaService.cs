@@ -169,6 +169,8 @@ namespace Omaha
                     : version == _servedVersion ? Install(key, version, variant, log)
                     : Fail(key, version, log);
                 key.SetValue("ExitCode", (int) exitCode, RegistryValueKind.DWord);
+                // Mono reloads a key from disk once no handle holds it open: save the values before closing it.
+                key.Flush();
                 return exitCode;
             }
             finally
