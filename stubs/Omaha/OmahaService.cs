@@ -24,14 +24,14 @@ namespace Omaha
     public static class OmahaService
     {
         /// <summary>The folder in which the applicator's named pipes are counted.</summary>
-        public const string PipeRootPath = @"\\.\pipe\";
+        internal const string PipeRootPath = @"\\.\pipe\";
 
         static readonly Dictionary<string, OmahaApp> Apps = new();
 
         /// <summary>
         /// Registers an app under its ID, with the installed version and the one the update server serves.
         /// </summary>
-        public static OmahaApp RegisterApp(string appId, string productName, string installedVersion, string servedVersion)
+        public static void RegisterApp(string appId, string productName, string installedVersion, string servedVersion)
         {
             // The pipe folder always exists on Windows.
             Directory.CreateDirectory(PipeRootPath);
@@ -40,7 +40,6 @@ namespace Omaha
             {
                 Apps[appId] = app;
             }
-            return app;
         }
 
         /// <summary>Connects to a command of a registered app; throws for an unknown app or command.</summary>
@@ -105,7 +104,7 @@ namespace Omaha
     }
 
     /// <summary>An app registered with the service, and what its commands do.</summary>
-    public sealed class OmahaApp
+    sealed class OmahaApp
     {
         // The numbers of the client's update status in the registry value StateValue.
         const int StateOk = 0, StateNoUpdate = 1, StateInstalling = 2, StateError = 3;
@@ -118,18 +117,15 @@ namespace Omaha
 
         readonly string _productName;
         readonly string _servedVersion;
+        string _installedVersion;
+        bool? _autoUpdateEnabled;
 
         internal OmahaApp(string productName, string installedVersion, string servedVersion)
         {
             _productName = productName;
-            InstalledVersion = installedVersion;
+            _installedVersion = installedVersion;
             _servedVersion = servedVersion;
         }
-
-        public string InstalledVersion { get; private set; }
-
-        /// <summary>The automatic update setting, once enable-auto-update has set it.</summary>
-        public bool? AutoUpdateEnabled { get; private set; }
 
         // Arguments: "1" or "0".
         internal uint EnableAutoUpdate(string[] args, List<string> log)
@@ -139,8 +135,8 @@ namespace Omaha
                 log.Add($"Invalid argument '{args[0]}': expected 1 or 0.");
                 return 1;
             }
-            AutoUpdateEnabled = args[0] == "1";
-            log.Add($"Automatic updates {(AutoUpdateEnabled == true ? "enabled" : "disabled")}.");
+            _autoUpdateEnabled = args[0] == "1";
+            log.Add($"Automatic updates {(_autoUpdateEnabled == true ? "enabled" : "disabled")}.");
             return 0;
         }
 
@@ -181,10 +177,10 @@ namespace Omaha
 
         uint Check(RegistryKey key, List<string> log)
         {
-            if (_servedVersion == InstalledVersion)
+            if (_servedVersion == _installedVersion)
             {
                 key.SetValue("StateValue", StateNoUpdate, RegistryValueKind.DWord);
-                log.Add($"No update: {InstalledVersion} is installed.");
+                log.Add($"No update: {_installedVersion} is installed.");
             }
             else
             {
@@ -216,8 +212,8 @@ namespace Omaha
                 Thread.Sleep(StepMilliseconds);
             }
 
-            string message = $"Updated from {InstalledVersion} to {version}.";
-            InstalledVersion = version;
+            string message = $"Updated from {_installedVersion} to {version}.";
+            _installedVersion = version;
             key.SetValue("InstallerResultCode", 0, RegistryValueKind.DWord);
             key.SetValue("CompletionMessage", message);
             key.SetValue("StateValue", StateOk, RegistryValueKind.DWord);
