@@ -18,9 +18,9 @@ namespace OmahaUpdate.Tests
         const string PipeRoot = @"\\.\pipe\";
         const string UpdateResultKey = @"SOFTWARE\Google\" + Product + @"\UpdateResult";
 
-        sealed class Environment : IBattlestarEnvironment
+        sealed class TestEnvironment : IBattlestarEnvironment
         {
-            public Environment(string omahaAppId) => OmahaAppId = omahaAppId;
+            public TestEnvironment(string omahaAppId) => OmahaAppId = omahaAppId;
             public string OmahaAppId { get; }
             public string ProductName => Product;
         }
@@ -37,7 +37,7 @@ namespace OmahaUpdate.Tests
 
         static IOmahaUpdateService CreateService(string appId = AppId, bool isTest = false) =>
             IOmahaUpdateServiceProvider.OmahaUpdateServiceFactoryModule.CreateOmahaUpdateService(
-                new Environment(appId), new LaunchArgs { IsTest = isTest });
+                new TestEnvironment(appId), new LaunchArgs { IsTest = isTest });
 
         static Task<List<OmahaUpdateState>> Run(IAsyncEnumerable<OmahaUpdateState> states) =>
             states.ToListAsync().AsTask();
