@@ -118,7 +118,7 @@ namespace Omaha
         readonly string _productName;
         readonly string _servedVersion;
         string _installedVersion;
-        bool? _autoUpdateEnabled;
+        bool _autoUpdateEnabled;
 
         internal OmahaApp(string productName, string installedVersion, string servedVersion)
         {
@@ -136,7 +136,7 @@ namespace Omaha
                 return 1;
             }
             _autoUpdateEnabled = args[0] == "1";
-            log.Add($"Automatic updates {(_autoUpdateEnabled == true ? "enabled" : "disabled")}.");
+            log.Add($"Automatic updates {(_autoUpdateEnabled ? "enabled" : "disabled")}.");
             return 0;
         }
 
