@@ -317,9 +317,9 @@ public class OmahaUpdateService : IOmahaUpdateService
 
             long bytesDownloaded = ParseOmahaByteCount(key, "BytesDownloaded");
             long bytesTotal = ParseOmahaByteCount(key, "TotalBytesToDownload");
-            // Negative or sentinel counts are unknown: zero them out.
+            // Negative counts, or a sentinel total, are unknown: zero them out.
             if (bytesDownloaded < 0 || bytesTotal < 0 ||
-                (bytesDownloaded == bytesTotal && IsOmahaSentinel(bytesDownloaded)))
+                IsOmahaSentinel(bytesTotal))
             {
                 bytesDownloaded = 0;
                 bytesTotal = 0;
