@@ -6,12 +6,12 @@ using System.Threading.Tasks;
 namespace Google.Play.Games.Service.OmahaUpdate
 {
     /// <summary>
-    /// Provides ability to request an update through OmahaIt
+    /// Provides ability to request an update through Omaha
     /// </summary>
     public interface IOmahaUpdateService
     {
         /// <summary>
-        /// Requests an on-demand update via OmahaIt
+        /// Requests an on-demand update via Omaha
         /// </summary>
         /// <remarks>
         /// Transient errors result in an undefined number of retries, with some waiting inbetween.
