@@ -306,11 +306,9 @@ public class OmahaUpdateService : IOmahaUpdateService
                 return new OmahaUpdateState(status, commandExitCode);
             }
 
-            const string fieldName = "StateValue";
-
             // Values that are missing, of the wrong type, or not defined in the enum all fall back
             // to Ok.
-            OmahaUpdateStatus innerStatus = key.GetValue(fieldName) is int stateValue &&
+            OmahaUpdateStatus innerStatus = key.GetValue("StateValue") is int stateValue &&
                                             Enum.IsDefined(typeof(OmahaUpdateStatus), stateValue)
                 ? (OmahaUpdateStatus)stateValue
                 : OmahaUpdateStatus.Ok;
